@@ -1,0 +1,6 @@
+namespace ObtaRel.StationManager.Server.Services;
+
+public interface IMachineCodeProvider
+{
+    string GetMachineHash();
+}
