@@ -49,7 +49,7 @@ public class TwilioDiagnosticsController : ControllerBase
         var alarmRequest = new AlarmNotificationRequest(
             "Twilio diagnostics",
             "Station Manager",
-            StationAlarmType.Communications,
+            StationAlarmType.Communication,
             DateTime.UtcNow,
             "Test recipient",
             normalizedPhone,

@@ -256,7 +256,7 @@ public class SqliteStationManagerStore : IStationManagerStore
                 notificationAttempts.TryGetValue(station.Id, out var notificationAttempt);
                 // Each station is expected to have at most one state per alarm type. If there are
                 // more, the first one found is used.
-                var stationAlarmStateProjection = alarms?.FirstOrDefault(alarm => alarm.AlarmType == StationAlarmType.Station);
+                var stationAlarmStateProjection = alarms?.FirstOrDefault(alarm => alarm.AlarmType == StationAlarmType.StationCondition);
                 var communicationAlarmStateProjection = alarms?.FirstOrDefault(alarm => alarm.AlarmType == StationAlarmType.Communication);
                 var licensed = licensedIds.Contains(station.Id);
                 // Unlicensed stations report no alarm state and, below, no tag values, even when

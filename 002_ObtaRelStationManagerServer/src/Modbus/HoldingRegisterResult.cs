@@ -1,0 +1,3 @@
+namespace ObtaRel.StationManager.Server.Modbus;
+
+public sealed record HoldingRegisterResult(ushort[] Registers);

@@ -1,0 +1,7 @@
+namespace ObtaRel.StationManager.Shared.Models;
+
+public enum AlarmNotificationMethod
+{
+    Text,
+    Call
+}

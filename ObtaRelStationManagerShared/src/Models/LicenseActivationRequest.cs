@@ -1,0 +1,6 @@
+namespace ObtaRel.StationManager.Shared.Models;
+
+public class LicenseActivationRequest
+{
+    public string ActivationId { get; set; } = string.Empty;
+}

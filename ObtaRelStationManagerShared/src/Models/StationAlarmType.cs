@@ -1,0 +1,8 @@
+namespace ObtaRel.StationManager.Shared.Models;
+
+public enum StationAlarmType
+{
+    Communication,
+    StationCondition,
+    PumpCharacterization
+}
