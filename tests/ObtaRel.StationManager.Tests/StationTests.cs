@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using ObtaRel.StationManager.Client.Pages;
+using ObtaRel.StationManager.Server.Data;
 using ObtaRel.StationManager.Server.Services;
 using ObtaRel.StationManager.Shared.Models;
 
@@ -76,7 +77,7 @@ public class StationTests
         factory.InScope(services =>
         {
             var store = services.GetRequiredService<IStationManagerStore>();
-            var db = services.GetRequiredService<ObtaRel.StationManager.Server.Data.StationManagerDbContext>();
+            var db = services.GetRequiredService<StationManagerDbContext>();
             station!.Name = "Renamed";
             station.PollingIntervalSeconds = 30;
             store.SaveLiftStation(station);
