@@ -26,7 +26,7 @@ public class StationTests
         Assert.Contains("Unlicensed", page.Find("tbody").TextContent);
 
         page.FindAll("button").Single(button => button.TextContent == "New station").Click();
-        page.Find("#station-name").Change("Lakeview");
+        page.WaitForElement("#station-name").Change("Lakeview");
         page.Find("#station-ip-address").Change("127.0.0.2");
         page.Find("form").Submit();
 
@@ -44,9 +44,9 @@ public class StationTests
         context.Services.AddSingleton(factory.CreateDefaultClient(posts));
 
         var page = context.Render<Status>();
-        page.WaitForAssertion(() => Assert.False(page.FindAll("button").Single(button => button.TextContent == "New station").HasAttribute("disabled")));
+        page.WaitForAssertion(() => Assert.Contains("0 stations", page.Markup));
         page.FindAll("button").Single(button => button.TextContent == "New station").Click();
-        page.Find("#station-ip-address").Change("127.0.0.2");
+        page.WaitForElement("#station-ip-address").Change("127.0.0.2");
         page.Find("form").Submit();
 
         Assert.Equal("The Name field is required.", page.Find(".validation-message").TextContent);
