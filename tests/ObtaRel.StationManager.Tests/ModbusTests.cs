@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
+using Bunit;
 using Microsoft.Extensions.DependencyInjection;
+using ObtaRel.StationManager.Client.Pages;
 using ObtaRel.StationManager.Server.Modbus;
 using ObtaRel.StationManager.Server.Services;
 using ObtaRel.StationManager.Shared.Models;
@@ -108,5 +110,19 @@ public class ModbusTests
         Assert.Equal("Pump 2 HOA", byOffset[6]);
         Assert.Equal("Remote Silence", byOffset[11]);
         Assert.Equal("Operational Control", byOffset[25]);
+    }
+
+    [Fact]
+    public async Task SystemPageShowsTheOtherPanelsAndTheErrorWhenTheTagMapFailsToLoad()
+    {
+        using var factory = new StationManagerFactory();
+        await using var context = new BunitContext();
+        context.Services.AddSingleton(factory.CreateDefaultClient(new FailingHandler("api/diagnostics/plc-tags", 1)));
+
+        var page = context.Render<Diagnostics>();
+
+        page.WaitForAssertion(() => Assert.Contains("500", page.Find(".toast-stack .command-toast.error").TextContent));
+        Assert.DoesNotContain("Loading license...", page.Markup);
+        Assert.DoesNotContain("Loading Twilio settings...", page.Markup);
     }
 }

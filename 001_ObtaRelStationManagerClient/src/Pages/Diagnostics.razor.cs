@@ -625,11 +625,18 @@ public class Diagnostics : ComponentBase
         await LoadLicense();
         await LoadTwilioSettings();
 
-        tags = await Http.GetFromJsonAsync<List<PlcTagDefinition>>("api/diagnostics/plc-tags") ?? [];
-        stations = await Http.GetFromJsonAsync<List<LiftStationSummary>>("api/liftstations") ?? [];
-        // With no stations, the selection stays Guid.Empty, which ReadLive treats as nothing to
-        // read.
-        selectedStationId = stations.FirstOrDefault()?.Id ?? Guid.Empty;
+        try
+        {
+            tags = await Http.GetFromJsonAsync<List<PlcTagDefinition>>("api/diagnostics/plc-tags") ?? [];
+            stations = await Http.GetFromJsonAsync<List<LiftStationSummary>>("api/liftstations") ?? [];
+            // With no stations, the selection stays Guid.Empty, which ReadLive treats as nothing to
+            // read.
+            selectedStationId = stations.FirstOrDefault()?.Id ?? Guid.Empty;
+        }
+        catch (Exception error)
+        {
+            AddToast(error.Message, isError: true);
+        }
     }
 
     private async Task LoadTwilioSettings()
