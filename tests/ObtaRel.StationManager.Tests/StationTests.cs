@@ -35,6 +35,23 @@ public class StationTests
     }
 
     [Fact]
+    public async Task AutoRefreshGoesOnAfterAReloadFails()
+    {
+        using var factory = new StationManagerFactory();
+        var (customer, _) = factory.Seed("Riverside Utilities", "127.0.0.1");
+        await using var context = new BunitContext();
+        context.Services.AddSingleton(factory.CreateDefaultClient(new FailingHandler("api/station-status", 2)));
+
+        var page = context.Render<Status>();
+        page.WaitForAssertion(() => Assert.Contains("Riverside Utilities station", page.Find("tbody").TextContent));
+        factory.InScope(services => services.GetRequiredService<IStationManagerStore>()
+            .SaveLiftStation(new LiftStation { CustomerId = customer.Id, Name = "Lakeview", IpAddress = "127.0.0.2" }));
+
+        // The first auto refresh fails; the one after it shows the new station.
+        page.WaitForAssertion(() => Assert.Contains("Lakeview", page.Find("tbody").TextContent), TimeSpan.FromSeconds(30));
+    }
+
+    [Fact]
     public async Task StationEditorShowsTheNameRuleAndSendsNothing()
     {
         using var factory = new StationManagerFactory();

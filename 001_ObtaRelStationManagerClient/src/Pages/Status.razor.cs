@@ -541,7 +541,7 @@ public class Status : ComponentBase, IDisposable
                 builder.AddAttribute(87, "class", "btn btn-sm btn-outline-primary horn-action-button");
                 builder.AddAttribute(88, "disabled", isBusy);
                 builder.AddAttribute(89, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SendRemoteSilence(status.LiftStationId)));
-                builder.AddContent(90, isBusy ? "Sending..." : "Silence");
+                builder.AddContent(90, IsCommandBusy(status.LiftStationId) ? "Sending..." : "Silence");
                 builder.CloseElement();
                 builder.CloseElement();
             }
@@ -782,7 +782,15 @@ public class Status : ComponentBase, IDisposable
 
                     if (autoRefreshRemainingSeconds <= 0)
                     {
-                        await LoadStatus(showLoading: false);
+                        try
+                        {
+                            await LoadStatus(showLoading: false);
+                        }
+                        catch (Exception)
+                        {
+                            // A failed reload keeps the last rows; the next interval tries again.
+                        }
+
                         autoRefreshRemainingSeconds = AutoRefreshSeconds;
                     }
 
