@@ -44,7 +44,6 @@ public class ModbusDiagnosticsController : ControllerBase
             return BadRequest(new { message = "Station is unlicensed and cannot be polled." });
         }
 
-        var tags = StandardClickPlcTagMap.Tags;
         var timer = System.Diagnostics.Stopwatch.StartNew();
         var readUtc = DateTime.UtcNow;
         var read = await _holdingRegisterClient.ReadHoldingRegistersAsync(station, cancellationToken);
@@ -55,13 +54,13 @@ public class ModbusDiagnosticsController : ControllerBase
             LiftStationId = station.Id,
             StationName = station.Name,
             IpAddress = station.IpAddress,
-            ModbusPort = 502,
-            ModbusUnitId = 1,
+            ModbusPort = ModbusTcpHoldingRegisterClient.Port,
+            ModbusUnitId = ModbusTcpHoldingRegisterClient.UnitId,
             HoldingRegisterStartAddress = 0,
-            HoldingRegisterCount = 39,
+            HoldingRegisterCount = ModbusTcpHoldingRegisterClient.RegisterCount,
             ReadUtc = readUtc,
             DurationMilliseconds = (int)timer.ElapsedMilliseconds,
-            Tags = tags
+            Tags = StandardClickPlcTagMap.Tags
                 .Where(tag => tag.Offset >= 0 && tag.Offset < read.Registers.Length)
                 .Select(tag => new ModbusDiagnosticTagValue
                 {
@@ -71,7 +70,7 @@ public class ModbusDiagnosticsController : ControllerBase
                     Offset = tag.Offset,
                     Modbus984Address = tag.Modbus984Address,
                     RawValue = read.Registers[tag.Offset],
-                    DecodedValue = Modbus.PlcTagDecoder.Decode(tag, read.Registers),
+                    DecodedValue = PlcTagDecoder.Decode(tag, read.Registers),
                     Unit = tag.Unit
                 })
                 .ToArray()

@@ -1,4 +1,3 @@
-using System.Net.Sockets;
 using ObtaRel.StationManager.Shared.Models;
 
 namespace ObtaRel.StationManager.Server.Modbus;
