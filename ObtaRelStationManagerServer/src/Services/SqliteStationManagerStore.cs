@@ -256,24 +256,24 @@ public class SqliteStationManagerStore : IStationManagerStore
                 notificationAttempts.TryGetValue(station.Id, out var notificationAttempt);
                 // Each station is expected to have at most one state per alarm type. If there are
                 // more, the first one found is used.
-                var stationAlarmStateProjection = alarms?.FirstOrDefault(alarm => alarm.AlarmType == StationAlarmType.StationCondition);
-                var communicationAlarmStateProjection = alarms?.FirstOrDefault(alarm => alarm.AlarmType == StationAlarmType.Communication);
+                var stationAlarm = alarms?.FirstOrDefault(alarm => alarm.AlarmType == StationAlarmType.StationCondition);
+                var communicationAlarm = alarms?.FirstOrDefault(alarm => alarm.AlarmType == StationAlarmType.Communication);
                 var licensed = licensedIds.Contains(station.Id);
                 // Unlicensed stations report no alarm state and, below, no tag values, even when
                 // rows exist for them.
                 if (!licensed)
                 {
-                    stationAlarmStateProjection = null;
-                    communicationAlarmStateProjection = null;
+                    stationAlarm = null;
+                    communicationAlarm = null;
                 }
 
                 // A station with no snapshot reports a poll as not succeeded with a duration of 0.
                 return new StationStatus
                 {
                     IsLicensed = licensed,
-                    StationAlarmStateId = stationAlarmStateProjection?.Id,
-                    CommunicationAlarmStateId = communicationAlarmStateProjection?.Id,
-                    IsCommunicationAlarmAcknowledged = communicationAlarmStateProjection?.IsAcknowledged ?? false,
+                    StationAlarmStateId = stationAlarm?.Id,
+                    CommunicationAlarmStateId = communicationAlarm?.Id,
+                    IsCommunicationAlarmAcknowledged = communicationAlarm?.IsAcknowledged ?? false,
                     LiftStationId = station.Id,
                     StationName = station.Name,
                     CustomerName = customer?.Name ?? "Unassigned",
@@ -285,11 +285,11 @@ public class SqliteStationManagerStore : IStationManagerStore
                     LastPollError = snapshot?.LastPollError,
                     PollDurationMilliseconds = snapshot?.PollDurationMilliseconds ?? 0,
                     IsInMaintenanceMode = station.IsInMaintenanceMode,
-                    IsStationAlarmActive = stationAlarmStateProjection?.IsInAlarm ?? false,
-                    IsStationAlarmSilenced = stationAlarmStateProjection?.IsSilenced ?? false,
-                    IsStationAlarmAcknowledged = stationAlarmStateProjection?.IsAcknowledged ?? false,
-                    IsCommunicationDown = communicationAlarmStateProjection?.IsConditionActive ?? false,
-                    IsCommunicationAlarmActive = communicationAlarmStateProjection?.IsInAlarm ?? false,
+                    IsStationAlarmActive = stationAlarm?.IsInAlarm ?? false,
+                    IsStationAlarmSilenced = stationAlarm?.IsSilenced ?? false,
+                    IsStationAlarmAcknowledged = stationAlarm?.IsAcknowledged ?? false,
+                    IsCommunicationDown = communicationAlarm?.IsConditionActive ?? false,
+                    IsCommunicationAlarmActive = communicationAlarm?.IsInAlarm ?? false,
                     LastNotificationAttemptUtc = notificationAttempt?.AttemptedUtc,
                     LastNotificationSucceeded = notificationAttempt?.Succeeded,
                     LastNotificationError = notificationAttempt?.Error,

@@ -21,12 +21,12 @@ public class StationAlarmStateService
             .FirstOrDefaultAsync(item => item.Id == station.CustomerId, cancellationToken);
         // The station-condition first step uses the first alarm-receiving contact by SortOrder, or
         // 60 s when there is none. A DelaySeconds of 0 is kept as is.
-        int communicationContactDelay = customer?.Contacts
+        int firstContactDelay = customer?.Contacts
             .Where(contact => contact.ReceivesAlarmNotifications)
             .OrderBy(contact => contact.SortOrder)
             .Select(contact => (int?)contact.DelaySeconds)
             .FirstOrDefault() ?? 60;
-        TimeSpan communicationFirstStep = TimeSpan.FromSeconds(communicationContactDelay);
+        TimeSpan stationConditionFirstStep = TimeSpan.FromSeconds(firstContactDelay);
         TimeSpan communicationDelay = TimeSpan.FromSeconds(customer?.CommunicationAlarmDelaySeconds ?? 60);
         // Unlike the communication delay, a zero or negative restore delay falls back to 60 s.
         int restoreDelay = customer?.RestoreDelaySeconds is > 0 ? customer.RestoreDelaySeconds : 60;
@@ -46,7 +46,7 @@ public class StationAlarmStateService
                 StationAlarmType.StationCondition,
                 lightActive.Value,
                 lightActive.Value && hornActive == false,
-                communicationFirstStep,
+                stationConditionFirstStep,
                 restore,
                 evaluatedUtc,
                 cancellationToken);
