@@ -2,10 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using System;
-using System.Linq;
 using System.Linq.Expressions;
-using System.Threading.Tasks;
 using ObtaRel.StationManager.Shared.Models;
 
 namespace ObtaRel.StationManager.Client.Components;
@@ -43,7 +40,7 @@ public class CustomerEditor : ComponentBase
         builder.AddComponentParameter(1, "Model", Customer);
         // Submit goes through SaveNormalizedCustomer instead of straight to OnSave, so phone
         // normalization and checking always happen before the parent is told to save.
-        builder.AddComponentParameter(2, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, new Func<Task>(SaveNormalizedCustomer)));
+        builder.AddComponentParameter(2, "OnValidSubmit", EventCallback.Factory.Create<EditContext>(this, SaveNormalizedCustomer));
         // The form content ignores the EditContext argument and uses the shared builder methods.
         // Sequence numbers run continuously across those methods, so each number has to stay
         // unique within this fragment.

@@ -645,8 +645,7 @@ public class Diagnostics : ComponentBase
 
         try
         {
-            var settings = await Http.GetFromJsonAsync<TwilioSettings>("api/settings/twilio");
-            twilioSettings = settings;
+            twilioSettings = await Http.GetFromJsonAsync<TwilioSettings>("api/settings/twilio");
             // A token typed before a refresh is discarded when the refresh succeeds; if the
             // refresh fails, it is kept.
             twilioAuthTokenInput = string.Empty;

@@ -163,9 +163,8 @@ public class Status : ComponentBase, IDisposable
         builder.CloseElement();
         builder.OpenElement(13, "button");
         builder.AddAttribute(14, "class", "btn btn-outline-primary");
-        // The explicit Func<Task> selects the parameterless overload, which shows "Refreshing..."
-        // and resets the countdown.
-        builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, new Func<Task>(LoadStatus)));
+        // The parameterless overload shows "Refreshing..." and resets the countdown.
+        builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, LoadStatus));
         builder.AddAttribute(16, "disabled", isLoading);
         builder.AddContent(17, isLoading ? "Refreshing..." : $"Refresh ({autoRefreshRemainingSeconds}s)");
         builder.CloseElement();
@@ -221,7 +220,7 @@ public class Status : ComponentBase, IDisposable
             builder.AddAttribute(45, "class", "editor-modal station-editor-modal");
             builder.OpenComponent<StationEditor>(46);
             builder.AddComponentParameter(47, "Station", editingStation);
-            builder.AddComponentParameter(48, "Customers", (IReadOnlyList<Customer>?)customers);
+            builder.AddComponentParameter(48, "Customers", customers);
             builder.AddComponentParameter(49, "IsSaving", isSavingStation);
             builder.AddComponentParameter(50, "IsDeleting", isDeletingStation);
             builder.AddComponentParameter(51, "SaveMessage", stationSaveMessage);
@@ -693,8 +692,7 @@ public class Status : ComponentBase, IDisposable
 
     private async Task LoadCustomers()
     {
-        var loaded = await Http.GetFromJsonAsync<List<Customer>>("api/customers");
-        customers = loaded ?? [];
+        customers = await Http.GetFromJsonAsync<List<Customer>>("api/customers") ?? [];
     }
 
     private async Task LoadStatus()
@@ -722,8 +720,7 @@ public class Status : ComponentBase, IDisposable
 
         try
         {
-            var loadedStatuses = await Http.GetFromJsonAsync<List<StationStatus>>("api/station-status");
-            statuses = loadedStatuses ?? [];
+            statuses = await Http.GetFromJsonAsync<List<StationStatus>>("api/station-status") ?? [];
             // The filtered list may have shrunk. On page 3 of 10-row pages, a drop to 15 matching
             // rows moves the view to page 2.
             ClampPage();
