@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using System;
 using System.Linq.Expressions;
 using ObtaRel.StationManager.Shared.Models;
 
@@ -68,11 +67,11 @@ public class StationEditor : ComponentBase
         BuildTextField(builder, 31, "station-ip-address", "IP address", Station.IpAddress, value => Station.IpAddress = value, () => Station.IpAddress);
         BuildTextField(builder, 32, "station-location", "Location", Station.Location, value => Station.Location = value, () => Station.Location);
         BuildPollingField(builder);
-        BuildCheckField(builder, 50, "Enabled", "Polled and counted against the licence.",
+        BuildCheckField(builder, 60, "Enabled", "Polled and counted against the licence.",
             Station.IsEnabled, value => Station.IsEnabled = value, () => Station.IsEnabled);
-        BuildCheckField(builder, 51, "Maintenance mode", "Alarms are not raised and commands are refused.",
+        BuildCheckField(builder, 61, "Maintenance mode", "Alarms are not raised and commands are refused.",
             Station.IsInMaintenanceMode, value => Station.IsInMaintenanceMode = value, () => Station.IsInMaintenanceMode);
-        BuildCheckField(builder, 52, "Auto-acknowledge alarm on horn silence", "Silencing the horn at the station acknowledges its alarm.",
+        BuildCheckField(builder, 62, "Auto-acknowledge alarm on horn silence", "Silencing the horn at the station acknowledges its alarm.",
             Station.AutoAcknowledgeAlarmOnHornSilence, value => Station.AutoAcknowledgeAlarmOnHornSilence = value, () => Station.AutoAcknowledgeAlarmOnHornSilence);
         BuildMessages(builder);
         BuildFormActions(builder);
@@ -150,7 +149,7 @@ public class StationEditor : ComponentBase
 
     private void BuildCheckField(RenderTreeBuilder builder, int sequence, string label, string note, bool value, Action<bool> setValue, Expression<Func<bool>> valueExpression)
     {
-        builder.OpenRegion(sequence + 10);
+        builder.OpenRegion(sequence);
         builder.OpenElement(0, "label");
         builder.AddAttribute(1, "class", "form-check mb-3");
         builder.OpenComponent<InputCheckbox>(2);
